@@ -57,4 +57,6 @@ public sealed class UpdaterConfig
     public long MinimumFreeMegabytes { get; init; } = 2048;
     /// <summary>Zufälliger Streuversatz nach Fälligkeit — nicht mehrere Geräte gleichzeitig auf den Server ⇒ Lastspitze.</summary>
     public TimeSpan MaxDownloadJitter { get; init; } = TimeSpan.FromMinutes(10);
+    /// <summary>Öffentlicher Feed als Fallback zugelassen (nur auf dem Master).</summary>
+    public bool PublicFeedAllowed { get; set; }
 }

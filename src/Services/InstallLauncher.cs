@@ -95,8 +95,10 @@ public sealed class InstallLauncher : IInstallLauncher
 
         return process.ExitCode switch
         {
-            ErrorSuccess or ErrorSuccessRebootInitiated or ErrorSuccessRebootRequired
-                => new InstallResult(InstallOutcome.Success, process.ExitCode),
+            ErrorSuccess => new InstallResult(InstallOutcome.Success, process.ExitCode),
+            // Neustart eingeleitet oder nötig: bewertet wird nach dem Neustart.
+            ErrorSuccessRebootInitiated or ErrorSuccessRebootRequired
+                => new InstallResult(InstallOutcome.Interrupted, process.ExitCode),
             // Ein Vorgang war bereits laufend (1618) oder der Installerdienst war nicht erreichbar (1601):
             // das ist ein vorübergehender Zustand.
             ErrorInstallServiceFailure or ErrorInstallAlreadyRunning

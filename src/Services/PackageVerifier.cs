@@ -60,7 +60,7 @@ public sealed class PackageVerifier : IPackageVerifier
             return VerificationResult.Fail("Signaturzertifikat nicht lesbar: " + ex.Message);
         }
 
-        return VerificationResult.Ok();
+        return new VerificationResult(true, null);
     }
 
     private static string? GetDistinguishedNameValue(string distinguishedName, string attribute)

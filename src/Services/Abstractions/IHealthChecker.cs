@@ -16,7 +16,11 @@ public enum HealthState
 }
 
 /// <summary>Ergebnis der Health-Prüfung.</summary>
-public sealed record HealthReport(HealthState State, string Detail);
+public sealed record HealthReport(HealthState State, string Detail)
+{
+    public static HealthReport Healthy(string detail) => new(HealthState.Running, detail);
+    public static HealthReport Broken(string detail) => new(HealthState.NotInstalled, detail);
+}
 
 /// <summary>
 /// Checks the installed service after an install; Detail holds the text explaining the returned

@@ -24,7 +24,7 @@ public enum InstallOutcome
 }
 
 /// <summary>Ausgang eines Installer-Laufs samt msiexec-Exit-Code und Detailtext.</summary>
-public sealed record InstallResult(InstallOutcome Outcome, int ExitCode, string Detail);
+public sealed record InstallResult(InstallOutcome Outcome, int ExitCode, string Detail = "");
 
 /// <summary>Führt msiexec für Installation, Reparatur und Rückfall aus.</summary>
 public interface IInstallLauncher

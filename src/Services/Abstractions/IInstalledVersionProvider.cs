@@ -6,5 +6,5 @@ namespace BelveLix.Services.Abstractions;
 public interface IInstalledVersionProvider
 {
     /// <summary>Version der installierten <c>JaldaLiaService.exe</c>.</summary>
-    Version Get();
+    Version? Get();
 }

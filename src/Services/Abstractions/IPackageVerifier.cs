@@ -6,7 +6,10 @@ using System.Threading.Tasks;
 namespace BelveLix.Services.Abstractions;
 
 /// <summary>Ergebnis der Stream-Verifikation einer .msi.</summary>
-public sealed record VerificationResult(bool Ok, string? Failure, string? Publisher = null);
+public sealed record VerificationResult(bool Ok, string? Failure, string? Publisher = null)
+{
+    public static VerificationResult Fail(string failure) => new(false, failure);
+}
 
 /// <summary>
 /// Works on an open stream, so hash and signer are checked against the same bytes; Failure explains

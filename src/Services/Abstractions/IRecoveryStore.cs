@@ -6,7 +6,7 @@ namespace BelveLix.Services.Abstractions;
 
 public interface IRecoveryStore
 {
-    PendingInstall LoadPending();
+    PendingInstall? LoadPending();
     void SavePending(PendingInstall pending);
     void ClearPending();
     /// <summary>
@@ -14,7 +14,7 @@ public interface IRecoveryStore
     /// that version later.
     /// </summary>
     void PromoteToKnownGood(string msiPath, Version version, IReadOnlyList<string> allowedPublishers, string sha256);
-    KnownGoodPackage LoadKnownGood();
+    KnownGoodPackage? LoadKnownGood();
     string KnownGoodPath { get; }
     /// <summary>Entfernt Reste älterer Ablageformate.</summary>
     void RemoveLegacyArtifacts();
