@@ -10,8 +10,10 @@ export WINEPREFIX="$PWD/.wine" WINEDEBUG=-all
 run="$PWD/.wine-start"
 app="$WINEPREFIX/drive_c/Program Files/JaldaLia"
 publisher="Example Vendor Ltd"
+# Jeder Start beginnt mit einem frischen Rechner.
+rm -rf "$WINEPREFIX" "$run"
 mkdir -p "$run/schulserver" "$run/oeffentlich"
-[ -d "$WINEPREFIX" ] || wine wineboot --init >/dev/null 2>&1
+wine wineboot --init >/dev/null 2>&1
 
 echo "== BelveLix nach C:\\Program Files\\JaldaLia"
 dotnet publish src -c Release -r "$rid" --self-contained -o "$app" -nologo -v q
@@ -20,7 +22,9 @@ echo "== Stand-in-MSIs 1.0.0 und 2.0.0 (signiert: $publisher); 1.0.0 wird instal
 stubs/jaldalia/build-msi.sh 1.0.0 "$run/JaldaLia-1.0.0.msi" "$publisher"
 stubs/jaldalia/build-msi.sh 2.0.0 "$run/JaldaLia-2.0.0.msi" "$publisher"
 wine msiexec /i "$(winepath -w "$run/JaldaLia-1.0.0.msi")" /qn /norestart REBOOT=ReallySuppress
-wine sc create JaldaLiaService.exe binPath= 'C:\windows\system32\spoolsv.exe' >/dev/null 2>&1 || true
+# Produktdienst-Stand-in; erst ein neuer wineserver führt ihn in der Dienstliste.
+wine sc create JaldaLiaService.exe binPath= 'C:\windows\system32\spoolsv.exe' >/dev/null
+wineserver -w
 
 echo "== Signierte Feeds für 2.0.0, Feed-Schlüssel nach FeedKeys"
 sha=$(sha256sum "$run/JaldaLia-2.0.0.msi" | cut -d' ' -f1)
@@ -52,4 +56,5 @@ echo "   Schulserver anhalten (dann kommt 2.0.0 über den öffentlichen Feed): k
 
 echo "== BelveLix läuft (Strg+C beendet); Status: wine reg query HKLM\\SOFTWARE\\JaldaLia\\UpdaterStatus /reg:64"
 cd "$app"
-wine BelveLix.exe
+# Wine gibt die Konsole in Windows-1252 aus.
+wine BelveLix.exe 2>&1 | perl -MEncode -pe 'BEGIN { $| = 1 } $_ = encode("UTF-8", decode("cp1252", $_))'

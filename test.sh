@@ -20,6 +20,7 @@ INSTALLIERBAR=0 stubs/jaldalia/build-msi.sh 3.0.0 "$data/JaldaLia-kaputt.msi" "E
 
 # Stand-in des Produktdienstes und des Schulservers (Adresse wie in Umgebung.cs).
 wine sc create JaldaLiaService.exe binPath= 'C:\windows\system32\spoolsv.exe' >/dev/null
+wineserver -w  # erst ein neuer wineserver führt den Dienst in der Dienstliste
 python3 stubs/feed/serve.py "$data/www" 127.0.0.2 17892 >/dev/null 2>&1 &
 server=$!
 trap 'kill $server; wineserver -k' EXIT
