@@ -87,7 +87,7 @@ public sealed class RecoveryStore : IRecoveryStore
         return meta is not null && File.Exists(KnownGoodPath) ? meta : null;
     }
 
-    private static T? Read<T>(string path) where T : class
+    internal static T? Read<T>(string path) where T : class
     {
         try
         {
