@@ -206,27 +206,25 @@ public sealed class UpdateWorker : BackgroundService
         {
             Version = staged.Version, Sha256 = staged.Sha256, MsiPath = path, Action = Install, StartedUtc = DateTimeOffset.UtcNow,
         };
-        InstallResult result;
+        VerificationResult pruefung;
+        InstallResult? result = null;
         // Die Datei bleibt bis zum Ende von msiexec geöffnet, damit niemand sie nach der Prüfung austauscht.
-        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        try
+        await using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
         {
-            var pruefung = await _verifier.VerifyAsync(stream, staged.Sha256, Erlaubte(staged.AllowedPublishers), ct);
-            if (!pruefung.Ok)
+            pruefung = await _verifier.VerifyAsync(stream, staged.Sha256, Erlaubte(staged.AllowedPublishers), ct);
+            if (pruefung.Ok)
             {
-                await stream.DisposeAsync();
-                _staging.Clear();
-                _log.Error($"Bereitgelegtes Paket {staged.Version} abgelehnt: {pruefung.Failure}");
-                _status.Report(Zustand.Error, "Bereitgelegtes Paket abgelehnt: " + pruefung.Failure, staged.Version);
-                return;
+                _recovery.SavePending(pending);
+                _status.Report(Zustand.Installing, "msiexec installiert " + staged.Version, staged.Version);
+                result = await _launcher.RunAsync(path, Version.Parse(staged.Version), ct);
             }
-            _recovery.SavePending(pending);
-            _status.Report(Zustand.Installing, "msiexec installiert " + staged.Version, staged.Version);
-            result = await _launcher.RunAsync(path, Version.Parse(staged.Version), ct);
         }
-        finally
+        if (result is null)
         {
-            await stream.DisposeAsync();
+            _staging.Clear();
+            _log.Error($"Bereitgelegtes Paket {staged.Version} abgelehnt: {pruefung.Failure}");
+            _status.Report(Zustand.Error, "Bereitgelegtes Paket abgelehnt: " + pruefung.Failure, staged.Version);
+            return;
         }
 
         switch (result.Outcome)
