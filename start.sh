@@ -23,7 +23,7 @@ stubs/jaldalia/build-msi.sh 1.0.0 "$run/JaldaLia-1.0.0.msi" "$publisher"
 stubs/jaldalia/build-msi.sh 2.0.0 "$run/JaldaLia-2.0.0.msi" "$publisher"
 wine msiexec /i "$(winepath -w "$run/JaldaLia-1.0.0.msi")" /qn /norestart REBOOT=ReallySuppress
 # Produktdienst-Stand-in; erst ein neuer wineserver führt ihn in der Dienstliste.
-wine sc create JaldaLiaService.exe binPath= 'C:\windows\system32\spoolsv.exe' >/dev/null
+wine sc create JaldaLiaService binPath= 'C:\windows\system32\spoolsv.exe' >/dev/null
 wineserver -w
 
 echo "== Signierte Feeds für 2.0.0, Feed-Schlüssel nach FeedKeys"

@@ -19,7 +19,7 @@ stubs/jaldalia/build-msi.sh 2.0.0 "$data/JaldaLia-unsigniert.msi"
 INSTALLIERBAR=0 stubs/jaldalia/build-msi.sh 3.0.0 "$data/JaldaLia-kaputt.msi" "Example Vendor Ltd"
 
 # Stand-in des Produktdienstes und des Schulservers (Adresse wie in Umgebung.cs).
-wine sc create JaldaLiaService.exe binPath= 'C:\windows\system32\spoolsv.exe' >/dev/null
+wine sc create JaldaLiaService binPath= 'C:\windows\system32\spoolsv.exe' >/dev/null
 wineserver -w  # erst ein neuer wineserver führt den Dienst in der Dienstliste
 python3 stubs/feed/serve.py "$data/www" 127.0.0.2 17892 >/dev/null 2>&1 &
 server=$!

@@ -59,8 +59,9 @@ public sealed class HealthChecker : IHealthChecker
             ServiceController? service = null;
             try
             {
+                // Die Einstellung nennt die Exe-Datei; der Dienst ist unter ihrem Namen ohne Endung registriert.
                 service = ServiceController.GetServices().FirstOrDefault(s =>
-                    s.ServiceName.Equals(_config.ProductServiceName, StringComparison.OrdinalIgnoreCase));
+                    s.ServiceName.Equals(Path.GetFileNameWithoutExtension(_config.ProductServiceName), StringComparison.OrdinalIgnoreCase));
 
                 if (service is null)
                     return HealthReport.Broken($"Dienst '{_config.ProductServiceName}' ist nicht registriert");
@@ -68,10 +69,12 @@ public sealed class HealthChecker : IHealthChecker
                 if (service.Status == ServiceControllerStatus.Running)
                     return HealthReport.Healthy("Dienst läuft, Dateien und Version vorhanden" + versionHinweis);
 
-                // Start is only called for Stopped or Paused. Pending states are left to settle
-                // and are then waited on.
-                if (service.Status is ServiceControllerStatus.Stopped or ServiceControllerStatus.Paused)
+                // Start is only called for Stopped, Continue for Paused. Pending states are left to
+                // settle and are then waited on.
+                if (service.Status == ServiceControllerStatus.Stopped)
                     service.Start();
+                else if (service.Status == ServiceControllerStatus.Paused)
+                    service.Continue();
                 // A timeout or a failed Start throws and is reported by the catch below as a
                 // non-starting service.
                 service.WaitForStatus(ServiceControllerStatus.Running, StartTimeout);

@@ -134,7 +134,7 @@ public sealed class UpdateWorkerTests
     }
 
     [Fact]
-    public async Task HealthChecker_meldet_fehlende_Datei_und_fehlende_Version()
+    public async Task HealthChecker_meldet_fehlende_Datei_fehlende_Version_und_laufenden_Dienst()
     {
         var installiert = new InstalledVersionProvider();
         var datei = await new HealthChecker(new UpdaterConfig { RequiredFiles = new[] { "Fehlt.exe" } }, installiert).CheckAsync(default);
@@ -145,5 +145,10 @@ public sealed class UpdateWorkerTests
         var version = await new HealthChecker(new UpdaterConfig { RequiredFiles = Array.Empty<string>() }, installiert).CheckAsync(default);
         Assert.NotEqual(HealthState.Running, version.State);
         Assert.Contains("Keine Produktversion", version.Detail);
+
+        // Standardeinstellung nennt JaldaLiaService.exe, der Dienst heißt JaldaLiaService.
+        using (var key = Umgebung.JaldaLiaKey()) key.SetValue("Version", "1.0.0");
+        var dienst = await new HealthChecker(new UpdaterConfig { RequiredFiles = Array.Empty<string>() }, installiert).CheckAsync(default);
+        Assert.Equal(HealthState.Running, dienst.State);
     }
 }
