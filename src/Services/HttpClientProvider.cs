@@ -33,18 +33,18 @@ public sealed class HttpClientProvider : IHttpClientProvider, IDisposable
     private static HttpMessageHandler CreateHandler(string? schoolServerHost)
     {
         // Standardweg: Systemproxy mit den Anmeldedaten des Dienstkontos.
-        var session = new SocketsHttpHandler
+        var overProxy = new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
             UseProxy = true,
             Proxy = HttpClient.DefaultProxy,
             DefaultProxyCredentials = CredentialCache.DefaultCredentials,
         };
-        if (schoolServerHost is null) return session;
+        if (schoolServerHost is null) return overProxy;
 
         // Der Schulserver wird ohne Proxy angesprochen.
         var direct = new SocketsHttpHandler { AllowAutoRedirect = false, UseProxy = false };
-        return new SchoolServerDirectHandler(schoolServerHost, direct, session);
+        return new SchoolServerDirectHandler(schoolServerHost, direct, overProxy);
     }
 
     public void Dispose()
