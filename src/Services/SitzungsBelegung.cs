@@ -33,10 +33,10 @@ internal static class SitzungsBelegung
             try { name = nameAusToken(sitzung.Id); } catch (Exception) { /* nicht lesbar: bleibt anonym */ }
 
             // Eine Sitzung ohne lesbaren Account bleibt als belegt sichtbar.
-            Ergaenze(nutzer, string.IsNullOrEmpty(name) ? $"Sitzung {sitzung.Id} (Name nicht lesbar)" : name!);
+            Ergaenze(nutzer, string.IsNullOrEmpty(name) ? $"Sitzung {sitzung.Id} (Name nicht lesbar)" : name);
         }
         // Konsolen-Nutzer zusätzlich, ohne Doppelung.
-        if (!string.IsNullOrEmpty(konsolenNutzer)) Ergaenze(nutzer, konsolenNutzer!);
+        if (!string.IsNullOrEmpty(konsolenNutzer)) Ergaenze(nutzer, konsolenNutzer);
         return nutzer;
     }
 

@@ -67,8 +67,7 @@ public sealed class UpdateWorker : BackgroundService
             return;
         }
 
-        var start = DateTimeOffset.UtcNow;
-        _nextFeedCheck = start + _config.FirstFeedCheckDelay;
+        _nextFeedCheck = DateTimeOffset.UtcNow + _config.FirstFeedCheckDelay;
         await Task.Delay(_config.StartupDelay, ct);
         await SicherAsync(async () =>
         {

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace BelveLix.Services.Abstractions;
 
 /// <summary>Entscheidung, ob jetzt installiert werden darf.</summary>
