@@ -60,8 +60,9 @@ public sealed class HealthChecker : IHealthChecker
             try
             {
                 // Die Einstellung nennt die Exe-Datei; der Dienst ist unter ihrem Namen ohne Endung registriert.
+                var serviceName = Path.GetFileNameWithoutExtension(_config.ProductServiceName);
                 service = ServiceController.GetServices().FirstOrDefault(s =>
-                    s.ServiceName.Equals(Path.GetFileNameWithoutExtension(_config.ProductServiceName), StringComparison.OrdinalIgnoreCase));
+                    s.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase));
 
                 if (service is null)
                     return HealthReport.Broken($"Dienst '{_config.ProductServiceName}' ist nicht registriert");
